@@ -151,7 +151,7 @@ internal sealed class IntegritySnapshot
 /// When System.Text.Json reads JSON that lacks a property, the initializer value stays. An old file
 /// with no Schema reads as 1.
 /// </summary>
-public sealed class Manifest
+public sealed record Manifest
 {
     public int Schema { get; set; } = 1;
     public string TitleId { get; set; } = "BLUS30443";

@@ -167,16 +167,16 @@ public static partial class Installation
         // Throws if two manifest paths collide after slash normalisation and case folding.
         var expectedFiles = manifest.Files.ToDictionary(entry => entry.Path.Replace('\\', '/'), entry => entry, StringComparer.OrdinalIgnoreCase);
         var actualFiles = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in Inventory(Child(root, "vfs/PS3_GAME"), null).Where(file => !IsQuarantined(file.Path)))
+        foreach (var file in Inventory(Child(root, "vfs/PS3_GAME"), null).Where(file => !IsQuarantined(file.Relative)))
         {
-            var subject = "vfs/PS3_GAME/" + file.Path.Replace('\\', '/');
+            var subject = "vfs/PS3_GAME/" + file.Relative.Replace('\\', '/');
             // Add throws on a duplicate path, which can only arise from entries differing in case.
             if (!IsRuntimeDerivedArtifact(subject, expectedFiles)) actualFiles.Add(subject, file.Length);
         }
         if (Directory.Exists(Child(root, "runtime")))
-            foreach (var file in Inventory(Child(root, "runtime"), null).Where(file => !IsQuarantined(file.Path)))
+            foreach (var file in Inventory(Child(root, "runtime"), null).Where(file => !IsQuarantined(file.Relative)))
             {
-                var subject = "runtime/" + file.Path.Replace('\\', '/');
+                var subject = "runtime/" + file.Relative.Replace('\\', '/');
                 if (!IsRuntimeDerivedArtifact(subject, expectedFiles)) actualFiles.Add(subject, file.Length);
             }
         // Manifest keys are unique, so equal counts plus every actual file being found below
@@ -221,7 +221,7 @@ public static partial class Installation
         var actualFiles = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         var actualDirectories = new List<string>();
         foreach (var file in Inventory(targetVfs, actualDirectories))
-            actualFiles.Add("vfs/" + file.Path.Replace('\\', '/'), file.Length);
+            actualFiles.Add("vfs/" + file.Relative.Replace('\\', '/'), file.Length);
 
         using (OperationTrace.MeasureActivity("profile_classification_and_directory_rules"))
         {
@@ -291,7 +291,7 @@ public static partial class Installation
         var refreshed = new List<IntegritySnapshot>();
         foreach (var file in Inventory(targetVfs, null))
         {
-            var rel = "vfs/" + file.Path.Replace('\\', '/');
+            var rel = "vfs/" + file.Relative.Replace('\\', '/');
             var fullPath = file.Item2;
             var kind = VfsPolicy.Classify(rel, expected);
             if (kind is not VfsFileKind.EncryptedCache and not VfsFileKind.SdatPlaintext)

@@ -222,9 +222,9 @@ public static partial class Installation
   // Rethrows with the original stack trace. Only one stored error surfaces.
   if(state.FirstError!=null)ExceptionDispatchInfo.Capture(state.FirstError).Throw();
  }
- public static async Task Import(string selected,string destination,string elf,string runtime,IProgress<Transfer>progress,CancellationToken ct,bool fixture=false,string? sourceImage=null)
+ public static async Task Import(string selected,string destination,string elf,string runtime,IProgress<Transfer>? progress=null,CancellationToken ct=default,bool fixture=true,string? sourceImagePath=null)
  {
-  // The lease covers the whole import, including ImportCore.
+  // The lease covers the whole import, including PrepareAsync.
   using var lease=TakeLease(destination);
   foreach(var proc in Process.GetProcessesByName("des_boot")){using(proc){
     // If the executable path can't be read, its installation can't be told, so the import is
@@ -232,7 +232,7 @@ public static partial class Installation
     string? path=null;try{path=proc.MainModule?.FileName;}catch{throw new IOException("Não foi possível confirmar se o jogo está em uso. Feche-o antes de reparar.");}
     if(path!=null&&Full(path).Equals(Full(Path.Combine(destination,"runtime/des_boot.exe")),StringComparison.OrdinalIgnoreCase))throw new IOException("Feche o jogo desta instalação antes de importar/reparar recursos.");
    }}
-  await ImportCore(selected,destination,elf,runtime,progress,ct,fixture,sourceImage);
+  await PrepareAsync(selected,destination,elf,runtime,fixture,progress,ct,sourceImagePath ?? "");
  }
 
  public static void CheckSpace(long available,long required)

@@ -133,6 +133,7 @@ public static partial class Installation
                         hash.AppendData(buffer, 0, read);
                         // bytesRead is shared by concurrent tasks, so it is updated atomically.
                         Interlocked.Add(ref bytesRead, read);
+                        OperationTrace.RecordIo(read, 0);
                     }
                     hashed[i] = new Entry(file.Item1, file.Item3, Convert.ToHexString(hash.GetHashAndReset()), null, null, null, null, null);
                     OperationTrace.RecordHash(file.Item3);
@@ -201,6 +202,7 @@ public static partial class Installation
                         if (read <= 0) break;
                         hash.AppendData(buffer, 0, read);
                         Interlocked.Add(ref bytesRead, read);
+                        OperationTrace.RecordIo(read, 0);
                     }
                     // The placeholder hash and any length mismatch both mean the file gets copied
                     // again.

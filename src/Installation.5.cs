@@ -79,7 +79,7 @@ public static partial class Installation
             if (identityTrusted && entry.VolumeSerialNumber is { } serial && entry.FileId is { } fileId && entry.LastWriteUtcTicks is { } observedWrite && entry.CreationUtcTicks is { } observedCreation && new FileSnapshot(entry.Length, observedWrite, observedCreation, serial, fileId, entry.Usn).CanReuse(before))
             { OperationTrace.RecordReuse(entry.Length); done += entry.Length; verified++; continue; }
             var sizeBefore = new FileInfo(path).Length;
-            var hash = await Hash(path, ct, n => bytesRead = n);
+            var hash = await Hash(path, ct, n => bytesRead += n);
             var after = ReadFileSnapshot(path); var sizeAfter = new FileInfo(path).Length;
             // Size and snapshot taken before and after hashing catch writes made during the read.
             // A null before-snapshot leaves only the size check.

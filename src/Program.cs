@@ -26,7 +26,7 @@ public static class Program
   DateTime last=DateTime.MinValue;var progress=new DirectProgress(p=>{if((DateTime.UtcNow-last).TotalSeconds<1&&p.Done!=p.Total)return;last=DateTime.UtcNow;Console.WriteLine(JsonSerializer.Serialize(p));});
   switch(args[0]){
    case "--import":await Installation.Import(A("--source"),A("--destination"),A("--elf"),A("--runtime"),progress,cancellation.Token,false,RequireSourceImage(args,A));break;
-   case "--inspect":{var root=Installation.GameRoot(A("--source"));var files=Installation.Inventory(root);Console.WriteLine(JsonSerializer.Serialize(new{Source=root,Files=files.Count,Bytes=files.Sum(e=>e.Bytes),Sfo=Installation.Sfo(Path.Combine(root,"PARAM.SFO"))},Installation.Json));break;}
+   case "--inspect":{var root=Installation.GameRoot(A("--source"));var files=Installation.Inventory(root);Console.WriteLine(JsonSerializer.Serialize(new{Source=root,Files=files.Count,Bytes=files.Sum(e=>e.Length),Sfo=Installation.Sfo(Path.Combine(root,"PARAM.SFO"))},Installation.Json));break;}
    case "--verify":await Installation.Verify(A("--destination"),progress,cancellation.Token);break;
    case "--self-test":await SelfTest.Run();break;
    // Returns 2 when a blocker prevents 60 FPS, so scripts can tell it apart from errors, which

@@ -17,10 +17,10 @@ public static class RuntimeService
     public const string Approved60FpsRuntimeSha256AudioFix = "83b23813254c542575244f394ed31a3be2bbd276e6a1d70372d2c6c12a77ae7e";
     public const string ApprovedElfSha256 = "90eaa5e9e48b4874292badc311ccea253e6a622ff188bfbdbe76e6f6821269d8";
     public static string ExecutablePath(string root, string? runtimeExecutable = null) => runtimeExecutable is null ? Installation.Child(root, "runtime/des_boot.exe") : Installation.Full(runtimeExecutable);
-    public static string SelectedExecutablePath(string root, bool useExistingInstallation, string? runtimeExecutable) =>
-        string.IsNullOrWhiteSpace(runtimeExecutable) ? Installation.Child(root, "runtime/des_boot.exe") : Installation.Full(runtimeExecutable);
-    public static string SelectedEbootPath(string root, bool useExistingInstallation, string? ebootPath) =>
-        string.IsNullOrWhiteSpace(ebootPath) ? Installation.Child(root, "runtime/EBOOT.ELF") : Installation.Full(ebootPath);
+    public static string SelectedExecutablePath(string root, bool useExistingInstallation, string? approved60FpsRuntime) =>
+        string.IsNullOrWhiteSpace(approved60FpsRuntime) ? Installation.Child(root, "runtime/des_boot.exe") : Installation.Full(approved60FpsRuntime);
+    public static string SelectedEbootPath(string root, bool useExistingInstallation, string? approved60FpsEboot) =>
+        string.IsNullOrWhiteSpace(approved60FpsEboot) ? Installation.Child(root, "runtime/EBOOT.ELF") : Installation.Full(approved60FpsEboot);
 
     public static async Task<bool> IsApproved60FpsRuntimeAsync(string executable, CancellationToken ct = default)
     {
@@ -286,7 +286,7 @@ public static class RuntimeService
             if (!diagnostic) throw new IOException("Save de desenvolvimento exige sessão isolada.");
             foreach (var item in Installation.Inventory(developmentSave))
             {
-                var destination = Installation.Child(runtimeConfigDirectory, Path.Combine("gamedata", item.RelativePath));
+                var destination = Installation.Child(runtimeConfigDirectory, Path.Combine("gamedata", item.Relative));
                 // Copying without overwrite throws if a file is already at the destination.
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!); File.Copy(item.AbsolutePath, destination, false);
             }

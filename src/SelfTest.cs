@@ -865,7 +865,7 @@ public static class SelfTest
         }
         Assert(cancelled && !Installation.Load(dest).Complete, "cancel leaves incomplete installation");
         await Installation.Import(source, dest, elf, runtime, null);
-        await Installation.Verify(dest, null, CancellationToken.None, includeProtected: true);
+        await Installation.Verify(dest, null, CancellationToken.None, true, true);
         var resumeCapture = new CaptureProgress();
         // CaptureProgress counts one reuse for each report whose phase starts with "Reutilizando".
         // The count equals the file count only if each reused file is reported exactly once.
@@ -1170,8 +1170,7 @@ public static class SelfTest
             existingProfile,
             Path.Combine(existingProfile, "logs", "synthetic"),
             new Preferences { FrameRate = 60 },
-            useExistingInstallation: false,
-            mirroredVfsRoot: Path.Combine(existingProfile, "vfs"));
+            vfsRootOverride: Path.Combine(existingProfile, "vfs"));
         Assert(
             overlappingExistingEnvironment["PS3_VFS_ROOT"] == Path.Combine(existingProfile, "vfs") &&
             overlappingExistingEnvironment["PS3_USRDIR_BASE"] == Path.Combine(
@@ -1218,7 +1217,7 @@ public static class SelfTest
             changedRuntimeVfsRejected = true;
         }
         Assert(changedRuntimeVfsRejected, "changed isolated VFS is rejected before native process start");
-        var managedInitial = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        var managedInitial = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         var managedFileUsn =
             Installation.HasUsnSnapshotForTest(Installation.Child(dest, "vfs/PS3_GAME/USRDIR/map/synthetic.asset"));
         var initialUsnReady =
@@ -1232,7 +1231,7 @@ public static class SelfTest
             managedInitial.UsedMetadataFastPath == initialUsnReady &&
             (initialUsnReady ? managedInitial.BytesRead == 0 : managedInitial.BytesRead > 0),
             "managed verification trusts only signed volume/root/Journal identity and otherwise hashes every byte");
-        var managedSecond = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        var managedSecond = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         Assert(
             managedSecond.UsedMetadataFastPath == initialUsnReady &&
             (initialUsnReady ? managedSecond.BytesRead == 0 : managedSecond.BytesRead > 0),
@@ -1248,7 +1247,7 @@ public static class SelfTest
         var tamperedMessage = "";
         try
         {
-            await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+            await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         }
         catch (IOException exception)
         {
@@ -1264,7 +1263,7 @@ public static class SelfTest
         // A fresh integrity-key instance simulates a process restart: the
         // DPAPI-protected key and snapshot remain reusable.
         Installation.ResetIntegrityKeyForTest();
-        var managedAfterRestart = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        var managedAfterRestart = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         Assert(managedAfterRestart.UsedMetadataFastPath == initialUsnReady,
             "DPAPI-authenticated managed snapshot remains reusable after a simulated launcher restart");
         var managedFiles = Installation.Load(dest).Files;
@@ -1279,7 +1278,7 @@ public static class SelfTest
         // Moving the write time back 3 seconds changes this file's USN. With USN evidence only
         // this file is rehashed, so BytesRead equals its 3 MiB length of 3,145,728 bytes.
         File.SetLastWriteTimeUtc(changedFixturePath, changedFixtureTime.AddSeconds(-3));
-        var oneChanged = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        var oneChanged = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         Assert(
             !initialUsnReady || oneChanged.BytesRead == new FileInfo(changedFixturePath).Length,
             "one changed managed identity hashes only that file, preserving authenticated hashes for the others");
@@ -1289,7 +1288,7 @@ public static class SelfTest
             // Reset in the finally block so a failure cannot leave the USN path disabled for later
             // steps.
             Installation.ForceUsnUnavailableForTest = true;
-            var fallback = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+            var fallback = await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
             // With USN turned off, BytesRead must equal the sum of all manifest lengths.
             Assert(!fallback.UsedMetadataFastPath && fallback.BytesRead == managedBytes,
                 "USN failure forces full SHA-256 rather than trusting size or timestamp");
@@ -1299,30 +1298,30 @@ public static class SelfTest
             Installation.ForceUsnUnavailableForTest = false;
         }
         // Rebuilds the snapshot after the forced full hash.
-        await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         var originalManagedFile = File.ReadAllBytes(changedFixturePath);
         File.Delete(changedFixturePath);
         // The file is gone while the snapshot still lists it, so verification must reject it.
-        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true),
+        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true),
             "missing managed file is rejected rather than reused from metadata");
         File.WriteAllBytes(changedFixturePath, originalManagedFile);
-        await Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true);
+        await Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true);
         var managedModifiedAt = File.GetLastWriteTimeUtc(changedFixturePath);
         var fileAndTimestampChanged = (byte[])originalManagedFile.Clone();
         fileAndTimestampChanged[0] ^= 0x32;
         File.WriteAllBytes(changedFixturePath, fileAndTimestampChanged);
         File.SetLastWriteTimeUtc(changedFixturePath, managedModifiedAt);
-        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true),
+        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true),
             "same-size managed content mutation is caught after restoring its timestamp");
         File.WriteAllBytes(changedFixturePath, originalManagedFile);
         var restoredManaged = await Installation.VerifyForLaunch(
-            dest, null, CancellationToken.None, includeProtected: true);
+            dest, null, CancellationToken.None, fixture: true);
         // Rewriting the file changes its USN even though the content is the same. The first check
         // therefore rehashes, and the next check may reuse the refreshed snapshot.
         Assert(!restoredManaged.UsedMetadataFastPath && restoredManaged.BytesRead > 0,
             "a restored timestamp still invalidates the old file USN and forces SHA-256 fallback");
         var refreshedManaged = await Installation.VerifyForLaunch(
-            dest, null, CancellationToken.None, includeProtected: true);
+            dest, null, CancellationToken.None, fixture: true);
         Assert(refreshedManaged.UsedMetadataFastPath == initialUsnReady,
             "successful full-hash fallback refreshes the USN snapshot when the filesystem supports it");
         Console.WriteLine("PASS: USN-backed incremental verification and SHA-256 fallback for same-size content changes");
@@ -1330,13 +1329,13 @@ public static class SelfTest
         // same-size corrupt copy.
         assetBytes[0] ^= 255;
         File.WriteAllBytes(changedFixturePath, assetBytes);
-        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, includeProtected: true), "modified file detected by full-hash fallback");
-        await Reject(() => Installation.Verify(dest, null, CancellationToken.None, includeProtected: true), "same-size corruption");
+        await Reject(() => Installation.VerifyForLaunch(dest, null, CancellationToken.None, fixture: true), "modified file detected by full-hash fallback");
+        await Reject(() => Installation.Verify(dest, null, CancellationToken.None, true, true), "same-size corruption");
         // Import repairs the managed copy from the source and keeps the corrupt file under a
         // *.corrupt-* name. Every earlier mutation was reverted without an import, so exactly one
         // such file is expected.
         await Installation.Import(source, dest, elf, runtime);
-        await Installation.Verify(dest, null, CancellationToken.None, includeProtected: true);
+        await Installation.Verify(dest, null, CancellationToken.None, true, true);
         Assert(Directory.GetFiles(Path.GetDirectoryName(changedFixturePath)!, "*.corrupt-*").Length == 1, "repair preserves corrupt copy");
         Console.WriteLine("PASS: repair and quarantine");
 
@@ -1467,9 +1466,9 @@ public static class SelfTest
         // manifest snapshot says, and the Import that follows repairs it.
         trustedSnapshotMutation[24] ^= 0x77;
         File.WriteAllBytes(changedFixturePath, trustedSnapshotMutation);
-        await Reject(() => Installation.Verify(dest, null, CancellationToken.None, includeProtected: true), "Verify rejects same-size mutation even when the manifest snapshot is trusted");
+        await Reject(() => Installation.Verify(dest, null, CancellationToken.None, true, true), "Verify rejects same-size mutation even when the manifest snapshot is trusted");
         await Installation.Import(source, dest, elf, runtime);
-        await Installation.Verify(dest, null, CancellationToken.None, includeProtected: true);
+        await Installation.Verify(dest, null, CancellationToken.None, true, true);
         Console.WriteLine("PASS: managed Verify USN confirmation keeps content authority");
 
         // Spaces, accents and an apostrophe check that the path is passed through untouched.
@@ -1523,7 +1522,7 @@ public static class SelfTest
         var bad = Path.Combine(test, "bad.sfo"); File.WriteAllBytes(bad, new byte[20]);
         await Reject(() => Task.Run(() => Installation.Sfo(bad)), "invalid SFO");
         await Reject(() => Task.Run(() => Installation.GameRoot(Path.Combine(test, "missing"))), "absent media");
-        await Reject(() => Discovery.MountedIso(Path.Combine(test, "missing.iso")), "absent ISO");
+        await Reject(() => IsoFlow.Prepare(Path.Combine(test, "missing.iso"), CancellationToken.None), "absent ISO");
         await Reject(() => Task.Run(() => Installation.CheckSpace(10, 100)), "insufficient space");
         await Reject(() => Task.Run(() => RuntimeService.Start(
                 dest, new Preferences(), new LaunchVerification(false, 0, 0, false, 0, ""), false)),
