@@ -140,6 +140,9 @@ public static partial class Installation
                 }
                 finally { ArrayPool<byte>.Shared.Return(buffer); }
             }, ct));
+            // A resumed plan keeps its recorded hashes: a source file whose content changed since is
+            // refused before the plan is saved again.
+            foreach (var item in missing) if (previousHashes?.GetValueOrDefault(files[item].Item1) is { } previous && previous != new string('0', 64) && !previous.Equals(hashed[item].Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("O conteúdo da origem mudou desde o plano salvo: " + files[item].Item1 + ". Os hashes registrados foram preservados; use a origem original ou escolha novo destino.");
             foreach (var item in missing) plan.Files[item] = hashed[item];
             sourceSetupTrace?.Complete();
         }
