@@ -82,7 +82,7 @@ public static class Program
   runtime=approved;
  }
  Console.WriteLine("PREPARE_ISO elf="+elf+" runtime="+runtime);
- await Installation.Import(prepared.GameRoot,destination,elf,runtime,progress,cancellation.Token);
+ await Installation.Import(prepared.GameRoot,destination,elf,runtime,progress,cancellation.Token,false,iso);
  var installed=Installation.Load(destination)!;
  var blocker=await RuntimeService.Get60FpsCompatibilityBlockerAsync(destination,profile,cancellation.Token,false,runtime,elf);
  Console.WriteLine(JsonSerializer.Serialize(new{kind="ready",destination,complete=installed.Complete,files=installed.Files.Count,elf,runtime,fps60=blocker is null,blocker}));
