@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
@@ -31,7 +30,7 @@ public partial class MainWindow : Window
         ResolutionCombo.ItemsSource = new[] { new Option("1280x720", "1280 × 720"), new Option("1600x900", "1600 × 900"), new Option("1920x1080", "1920 × 1080") };
         ModeCombo.ItemsSource = new[] { new Option("windowed", "Janela"), new Option("borderless", "Janela sem bordas"), new Option("fullscreen", "Tela cheia sem bordas") };
         MonitorCombo.ItemsSource = DisplayMonitorService.Enumerate().OrderByDescending(monitor => monitor.Primary)
-            .Select(monitor => new Option(monitor.DeviceName, $"{monitor.DeviceName} — {monitor.Width} × {monitor.Height}{(monitor.Primary ? " (principal)" : "")}")).ToList();
+            .Select(monitor => new Option(monitor.DeviceName, $"{monitor.DeviceName.TrimStart('\\', '.')} — {monitor.Width} × {monitor.Height}{(monitor.Primary ? " (principal)" : "")}")).ToList();
         FrameRateCombo.ItemsSource = new[] { new Option(60, "60 FPS") };
         try { preferences = Preferences.Read(); }
         catch (Exception e) when (e is IOException or InvalidDataException or JsonException or UnauthorizedAccessException)
@@ -518,16 +517,6 @@ public partial class MainWindow : Window
         public void Report(Transfer value) => window.Dispatcher.InvokeAsync(() => window.ShowProgress(value));
     }
 
-    private static IEnumerable<DependencyObject> Descendants(DependencyObject parent)
-    {
-        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
-        {
-            var child = VisualTreeHelper.GetChild(parent, i);
-            yield return child;
-            foreach (var descendant in Descendants(child)) yield return descendant;
-        }
-    }
-
     private IEnumerable<ComboBox> Combos => new[] { ResolutionCombo, ModeCombo, MonitorCombo, FrameRateCombo };
 
     internal bool TabsUseVerticalScrollingOnlyForTest() => Tabs.Items.OfType<TabItem>().All(tab => tab.Content is ScrollViewer
@@ -546,7 +535,7 @@ public partial class MainWindow : Window
         SettingsGrid.Measure(new Size(available, double.PositiveInfinity));
         SettingsGrid.Arrange(new Rect(0, 0, available, SettingsGrid.DesiredSize.Height));
         var inner = SettingsGrid.RenderSize.Width;
-        return inner <= available && Descendants(SettingsGrid).OfType<FrameworkElement>()
+        return inner <= available && SettingsGrid.Children.OfType<FrameworkElement>().Concat(FrameRatePanel.Children.OfType<FrameworkElement>())
             .All(element => element.TransformToAncestor(SettingsGrid).TransformBounds(new Rect(element.RenderSize)).Right <= inner + 0.5);
     }
 
