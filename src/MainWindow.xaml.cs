@@ -58,7 +58,10 @@ public partial class MainWindow : Window
         ApplyLayout(Width);
     }
 
-    /// <summary>Maps the launcher's messages to what the player can do; only an unknown cause gets the generic text.</summary>
+    /// <summary>
+    /// Maps the launcher's messages to what the player can do; only an unknown cause gets the generic text.
+    /// The first cause found wins; a cause in capitals (ISO, EBOOT) matches only in capitals, so "isolada" is not "ISO".
+    /// </summary>
     internal static string FriendlyError(string message)
     {
         foreach (var (cause, advice) in new[]
@@ -66,13 +69,15 @@ public partial class MainWindow : Window
                      ("60 FPS", "Selecione em Avançado o des_boot.exe e o EBOOT.ELF aprovados e use VERIFICAR 60 FPS."),
                      ("SHA-256", "Use os arquivos aprovados ou REPARAR a partir da mesma origem; os arquivos divergentes foram preservados."),
                      ("executável", "Selecione em Avançado o des_boot.exe aprovado."),
+                     ("des_boot.exe aprovado", "Selecione em Avançado o des_boot.exe aprovado."),
                      ("Espaço insuficiente", "Libere espaço ou escolha outro destino."),
                      ("Outra operação", "Aguarde a outra operação terminar."),
+                     ("EBOOT.ELF", "Use DESCRIPTOGRAFAR EBOOT.BIN ou informe o EBOOT.ELF em Avançado."),
                      ("ISO", "Confira a imagem e repita; o launcher nunca altera a ISO."),
                      ("EBOOT", "Use DESCRIPTOGRAFAR EBOOT.BIN ou informe o EBOOT.ELF em Avançado."),
                      ("instalação", "Use PREPARAR / REPARAR na aba Instalação.")
                  })
-            if (message.Contains(cause, StringComparison.OrdinalIgnoreCase)) return message + " " + advice;
+            if (message.Contains(cause, cause.Any(char.IsLower) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) return message + " " + advice;
         return "A operação não foi concluída: " + message;
     }
 
@@ -313,7 +318,7 @@ public partial class MainWindow : Window
             await SaveValidatedPreferences(null, () => Task.Run(() => RuntimeService.Get60FpsCompatibilityBlockerAsync(p.Installation, p.RuntimeProfile, CancellationToken.None, p.UseExistingInstallation, runtime, eboot)));
             ShowDetail(FrameRateStatus.Text);
         }
-        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or JsonException)
         {
             Log("60 FPS", error);
             ShowDetail(FriendlyError(error.Message));
@@ -341,7 +346,7 @@ public partial class MainWindow : Window
             RefreshInstallationState();
             ShowDetail("Instalação existente selecionada (somente leitura). Clique JOGAR para preparar os dados isolados no perfil.");
         }
-        catch (IOException error)
+        catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException)
         {
             Log("instalação existente", error);
             ShowDetail(error.Message);
