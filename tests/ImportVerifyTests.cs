@@ -38,6 +38,26 @@ public class ImportVerifyTests
     }
 
     [Fact]
+    public async Task Import_refuses_a_symbolic_link_in_the_game_folder_and_copies_nothing_through_it()
+    {
+        using var tree = new GameTree();
+        async Task Refused(string selected)
+        {
+            Assert.Contains("Link", (await Assert.ThrowsAnyAsync<IOException>(() => Installation.Import(selected, tree.Dest, tree.Elf, tree.Runtime))).Message);
+            Assert.False(Directory.Exists(Path.Combine(tree.Dest, "vfs")));
+        }
+        var linkedGame = Path.Combine(tree.Root, "linked");
+        Directory.CreateDirectory(linkedGame);
+        Directory.CreateSymbolicLink(Path.Combine(linkedGame, "PS3_GAME"), tree.Source);
+        await Refused(linkedGame);
+
+        var outside = Path.Combine(tree.Root, "outside.bin");
+        File.WriteAllText(outside, "outside the game folder");
+        File.CreateSymbolicLink(Path.Combine(tree.Source, "USRDIR", "map", "linked.bin"), outside);
+        await Refused(Path.GetDirectoryName(tree.Source)!);
+    }
+
+    [Fact]
     public async Task Cancelled_import_leaves_the_installation_incomplete()
     {
         using var tree = new GameTree();

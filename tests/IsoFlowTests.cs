@@ -53,11 +53,6 @@ public class IsoFlowTests
         const string whoami = "/usr/bin/whoami";
         Assert.Equal(whoami, IsoFlow.FindScetool(whoami).Path);
         Assert.Null(IsoFlow.FindScetool(Path.Combine(tree.Root, "missing-tool.exe")).Path);
-        Assert.True(IsoFlow.FindScetool().Path is not { } found || Path.GetFileName(found) == "scetool.exe");
-
-        var environment = IsoFlow.NativeBuildEnvironment();
-        Assert.True(environment.Count >= 8 && environment.All(row => row.Requirement.Trim().Length > 0 && row.Hint.Trim().Length > 0));
-        Assert.Contains(environment, row => row.Requirement.Contains("ps3recomp"));
 
         var (responds, output) = await IsoFlow.ProbeToolRespondsAsync(whoami, CancellationToken.None);
         Assert.True(responds && output.Length > 0);

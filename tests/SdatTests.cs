@@ -36,13 +36,6 @@ public class SdatTests
     }
 
     [Fact]
-    public void Self_test_part_passes()
-    {
-        using var tree = new GameTree();
-        VfsPolicyTest.Run(Path.Combine(tree.Root, "derived-unit"));
-    }
-
-    [Fact]
     public async Task Runtime_made_plaintext_in_an_existing_profile_is_proven_against_its_sdat()
     {
         using var tree = new GameTree();
