@@ -215,7 +215,7 @@ public static partial class Installation
      int i=Interlocked.Increment(ref next)-1;
      if(i>=items.Count)return;
      try{await action(items[i]).ConfigureAwait(false);}
-     catch(Exception e){Volatile.Write(ref state.FirstError,e);state.Failed=true;return;}
+     catch(Exception e){Interlocked.CompareExchange(ref state.FirstError,e,null);state.Failed=true;return;}
     }
    });
   await Task.WhenAll(workers).ConfigureAwait(false);

@@ -124,7 +124,7 @@ public static partial class Installation
                 try
                 {
                     using var stream = new FileStream(file.Item2, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
-                    var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     while (true)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -197,7 +197,7 @@ public static partial class Installation
                 try
                 {
                     using var stream = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
-                    var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     while (true)
                     {
                         ct.ThrowIfCancellationRequested();

@@ -52,7 +52,7 @@ public static class RuntimeService
             var elfEntry = manifest.Files.SingleOrDefault(entry => entry.Path.Equals("runtime/EBOOT.ELF", StringComparison.OrdinalIgnoreCase));
             // In managed mode both entries must exist. The null-forgiving uses below depend on
             // this check.
-            if (!useExistingInstallation && (runtimeEntry is null || elfEntry is null)) return "o manifesto não contém runtime/des_boot.exe e runtime/EBOOT.ELF; repare a instalação aprovada.";
+            if (!useExistingInstallation && (runtimeEntry is null || elfEntry is null)) return Block("o manifesto não contém runtime/des_boot.exe e runtime/EBOOT.ELF; repare a instalação aprovada.");
             var explicitRuntime = !string.IsNullOrWhiteSpace(runtimeExecutable);
             var executable = SelectedExecutablePath(installationRoot, useExistingInstallation, runtimeExecutable);
             Installation.NoLinks(executable);
@@ -145,16 +145,16 @@ public static class RuntimeService
         return settings;
     }
 
-    public static Dictionary<string, string> LaunchSettings(string installationRoot, string profileRoot, string sessionRoot, Preferences preferences, bool diagnostic = false, string? vfsRootOverride = null)
+    public static Dictionary<string, string> LaunchSettings(string installationRoot, string profileRoot, string sessionRoot, Preferences preferences, bool diagnostic = false, string? vfsRootOverride = null, string? vfsProfileRoot = null)
     {
         installationRoot = Installation.Full(installationRoot); profileRoot = Installation.Full(profileRoot); sessionRoot = Installation.Full(sessionRoot);
         ValidateProfileRoot(installationRoot, profileRoot);
         // The session logs must live inside the profile being launched.
         if (!Installation.Under(sessionRoot, profileRoot)) throw new IOException("A sessão do runtime deve permanecer dentro do perfil configurado.");
         var vfsRoot = string.IsNullOrWhiteSpace(vfsRootOverride) ? Installation.Child(installationRoot, "vfs") : Installation.Full(vfsRootOverride);
-        // A redirected VFS must also stay inside the profile. The default VFS under the
-        // installation is exempt.
-        if (!string.IsNullOrWhiteSpace(vfsRootOverride) && !Installation.Under(vfsRoot, profileRoot)) throw new IOException("A VFS redirecionada deve permanecer dentro do perfil experimental.");
+        // A redirected VFS must also stay inside the profile (vfsProfileRoot, when a run directory
+        // under that profile is the profile root). The default VFS under the installation is exempt.
+        if (!string.IsNullOrWhiteSpace(vfsRootOverride) && !Installation.Under(vfsRoot, vfsProfileRoot ?? profileRoot)) throw new IOException("A VFS redirecionada deve permanecer dentro do perfil experimental.");
         Installation.NoLinks(vfsRoot);
         FrameRateSettings(preferences);
         // Keys ignore case, so the video and input overrides below replace entries instead of
@@ -333,7 +333,7 @@ public static class RuntimeService
         // PAD_FILE points at this file in diagnostic runs, so it is created empty up front.
         if (diagnostic) File.WriteAllText(Installation.Child(sessionRoot, "pad.txt"), "");
         PrepareRuntimeSettings(Installation.Child(runtimeConfigDirectory, "config/settings.ini"), preferences);
-        var settings = LaunchSettings(root, vfsRoot, sessionRoot, preferences, diagnostic, useExistingInstallation ? Installation.Child(profile, "vfs") : null);
+        var settings = LaunchSettings(root, vfsRoot, sessionRoot, preferences, diagnostic, useExistingInstallation ? Installation.Child(profile, "vfs") : null, profile);
         // A first launch.json is written before the process exists, so a failed start still leaves
         // a record. It is overwritten below with the process id.
         Installation.Save(Path.Combine(sessionRoot, "launch.json"), new { Executable = executable, Eboot = eboot, VfsRoot = runtimeConfigDirectory, RuntimeProfile = vfsRoot, SessionRoot = sessionRoot, Settings = settings, Verification = verification, Sha256 = hash, ElfSha256 = elfHash, Phase = "0.2.0-alpha.2", Started = DateTimeOffset.Now });
@@ -362,8 +362,8 @@ public static class RuntimeService
             // AutoFlush writes each line to disk as it arrives.
             var stdout = new StreamWriter(Path.Combine(sessionRoot, "stdout.log")) { AutoFlush = true };
             var stderr = new StreamWriter(Path.Combine(sessionRoot, "stderr.log")) { AutoFlush = true };
-            process.OutputDataReceived += (_, e) => { if (e.Data is not null) stdout.WriteLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { if (e.Data is not null) stderr.WriteLine(e.Data); };
+            process.OutputDataReceived += (_, e) => { if (e.Data is not null) stdout.WriteLine(e.Data); else stdout.Dispose(); };
+            process.ErrorDataReceived += (_, e) => { if (e.Data is not null) stderr.WriteLine(e.Data); else stderr.Dispose(); };
             // Asynchronous reads need redirected streams, which CreateProcessStartInfo enables
             // only when diagnostic is true.
             process.BeginOutputReadLine(); process.BeginErrorReadLine(); process.EnableRaisingEvents = true;

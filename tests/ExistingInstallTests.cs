@@ -22,6 +22,10 @@ public class ExistingInstallTests
         Assert.Equal(manifestBefore, File.ReadAllBytes(Path.Combine(existing, "installation.json")));
         Assert.Equal(sourceBefore, Installation.Inventory(existing).Select(file => (file.Relative, file.Length, File.GetLastWriteTimeUtc(file.AbsolutePath))).ToList());
         Installation.VerifyPreparedExistingRuntimeVfs(existing, tree.Profile);
+        // An isolated or diagnostic run, as Start makes it: the run directory is the profile root, the mirror stays the profile's.
+        var run = Path.Combine(tree.Profile, "tests", "run-1");
+        var isolated = RuntimeService.LaunchSettings(existing, run, Path.Combine(run, "logs", "session"), new Preferences(), true, Path.Combine(tree.Profile, "vfs"), tree.Profile);
+        Assert.Equal((Path.Combine(tree.Profile, "vfs"), Path.Combine(run, "gamedata", "dev_hdd0")), (isolated["PS3_VFS_ROOT"], isolated["PS3_HDD0_ROOT"]));
 
         var unknown = Path.Combine(tree.Profile, "vfs", "cache", "00", "not-a-known-cache-key.bin");
         Directory.CreateDirectory(Path.GetDirectoryName(unknown)!);
