@@ -22,7 +22,7 @@ public static partial class Installation
         if (string.IsNullOrWhiteSpace(runtime)) throw new IOException("Informe em Avançado o caminho do des_boot.exe antes de preparar/reparar.");
         string source;
         string dest;
-        List<(string, string, long)> files;
+        List<(string Path, string AbsolutePath, long Length)> files;
         long totalBytes;
         long freeReserve;
         DriveInfo drive;
@@ -38,12 +38,12 @@ public static partial class Installation
             if (!File.Exists(runtime) || new FileInfo(runtime).Length < 1024) throw new IOException("Executável nativo de desenvolvimento ausente.");
             // Paths are stored under "vfs/PS3_GAME/" with forward slashes so they compare equal
             // across runs. Inventory also fills "empty" with directories that hold no files.
-            files = Inventory(source, empty).Select(e => ("vfs/PS3_GAME/" + e.Item1.Replace('\\', '/'), e.Item2, e.Item3)).ToList();
+            files = Inventory(source, empty).Select(e => ("vfs/PS3_GAME/" + e.Relative.Replace('\\', '/'), e.AbsolutePath, e.Length)).ToList();
             // The two runtime entries are always appended last. The source re-check after copying
             // drops exactly these two with Take(files.Count - 2).
             files.Add(("runtime/EBOOT.ELF", Full(elf), new FileInfo(elf).Length));
             files.Add(("runtime/des_boot.exe", Full(runtime), new FileInfo(runtime).Length));
-            var newSnapshotFiles = files.Sum(entry => entry.Item3);
+            var newSnapshotFiles = files.Sum(entry => entry.Length);
             trace?.SetCounts(files.Count, newSnapshotFiles);
             trace?.Complete();
         }
@@ -54,20 +54,20 @@ public static partial class Installation
         Manifest? old = File.Exists(manifestPath) ? Load(dest) : null;
         // A resume is accepted only when origin and the ordered list of (path, length) match.
         // Later steps index old.Files[i] against files[i] and rely on this order.
-        if (old != null && (old.Origin != source || !old.Files.Select(e => (e.Path, e.Length)).SequenceEqual(files.Select(e => (e.Item1, e.Item3))))) throw new IOException("Origem/inventário diferente do plano salvo. Escolha novo destino para não misturar instalações.");
-        totalBytes = files.Sum(e => e.Item3);
+        if (old != null && (old.Origin != source || !old.Files.Select(e => (e.Path, e.Length)).SequenceEqual(files.Select(e => (e.Path, e.Length))))) throw new IOException("Origem/inventário diferente do plano salvo. Escolha novo destino para não misturar instalações.");
+        totalBytes = files.Sum(e => e.Length);
         // Only files that are missing or differ in length count here. A same-length file with
         // different content is caught by the hash check, and the exact recheck follows before
         // copying.
         long requiredBytes = files.Where(e =>
         {
-            string existing = Child(dest, e.Item1);
-            return !File.Exists(existing) || new FileInfo(existing).Length != e.Item3;
-        }).Sum(e => e.Item3);
+            string existing = Child(dest, e.Path);
+            return !File.Exists(existing) || new FileInfo(existing).Length != e.Length;
+        }).Sum(e => e.Length);
         // The reserve is at least 256 MiB, or the largest file if bigger. A replaced target stays
         // on disk, renamed, beside its new copy. For example, with a largest file of 4 GiB the
         // reserve is 4 GiB.
-        freeReserve = Math.Max(256L * 1024 * 1024, files.Max(e => e.Item3));
+        freeReserve = Math.Max(256L * 1024 * 1024, files.Max(e => e.Length));
         drive = new DriveInfo(Path.GetPathRoot(dest)!);
         // checked makes an overflowing sum throw instead of wrapping into a small requirement.
         if (drive.AvailableFreeSpace < checked(requiredBytes + freeReserve)) throw new IOException($"Espaço insuficiente. Necessário: {requiredBytes + freeReserve:N0} bytes livres.");
@@ -79,7 +79,7 @@ public static partial class Installation
         foreach (var directory in plan.Directories) Directory.CreateDirectory(Child(dest, directory));
         var previousHashes = old?.Files.ToDictionary(e => e.Path, e => e.Sha256, StringComparer.OrdinalIgnoreCase);
         foreach (var file in files)
-            plan.Files.Add(new Entry(file.Item1, file.Item3, previousHashes?.GetValueOrDefault(file.Item1) ?? new string('0', 64), null, null, null, null, null));
+            plan.Files.Add(new Entry(file.Path, file.Length, previousHashes?.GetValueOrDefault(file.Path) ?? new string('0', 64), null, null, null, null, null));
         var initialPlanTrace = OperationTrace.Measure("Gravação do plano retomável", files.Count, totalBytes);
         // The plan is saved before any hashing, so an interruption still leaves a manifest with
         // Complete = false for the next run.
@@ -104,11 +104,11 @@ public static partial class Installation
                 var file = files[i];
                 if (reuseHashes && old!.Files[i].Sha256.Length == 64 && old.Files[i].Sha256 != new string('0', 64))
                 {
-                    plan.Files[i] = new Entry(file.Item1, file.Item3, old.Files[i].Sha256, null, null, null, null, null);
-                    done += file.Item3;
+                    plan.Files[i] = new Entry(file.Path, file.Length, old.Files[i].Sha256, null, null, null, null, null);
+                    done += file.Length;
                     index++;
-                    OperationTrace.RecordReuse(file.Item3);
-                    progress?.Report(new("Origem confirmada pela identidade da imagem", file.Item1, done, totalBytes, 0, index, files.Count, 0));
+                    OperationTrace.RecordReuse(file.Length);
+                    progress?.Report(new("Origem confirmada pela identidade da imagem", file.Path, done, totalBytes, 0, index, files.Count, 0));
                     continue;
                 }
                 missing.Add(i);
@@ -123,7 +123,7 @@ public static partial class Installation
                 var buffer = ArrayPool<byte>.Shared.Rent(1024 * 1024);
                 try
                 {
-                    using var stream = new FileStream(file.Item2, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
+                    using var stream = new FileStream(file.AbsolutePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
                     using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     while (true)
                     {
@@ -135,14 +135,14 @@ public static partial class Installation
                         Interlocked.Add(ref bytesRead, read);
                         OperationTrace.RecordIo(read, 0);
                     }
-                    hashed[i] = new Entry(file.Item1, file.Item3, Convert.ToHexString(hash.GetHashAndReset()), null, null, null, null, null);
-                    OperationTrace.RecordHash(file.Item3);
+                    hashed[i] = new Entry(file.Path, file.Length, Convert.ToHexString(hash.GetHashAndReset()), null, null, null, null, null);
+                    OperationTrace.RecordHash(file.Length);
                 }
                 finally { ArrayPool<byte>.Shared.Return(buffer); }
             }, ct));
             // A resumed plan keeps its recorded hashes: a source file whose content changed since is
             // refused before the plan is saved again.
-            foreach (var item in missing) if (previousHashes?.GetValueOrDefault(files[item].Item1) is { } previous && previous != new string('0', 64) && !previous.Equals(hashed[item].Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("O conteúdo da origem mudou desde o plano salvo: " + files[item].Item1 + ". Os hashes registrados foram preservados; use a origem original ou escolha novo destino.");
+            foreach (var item in missing) if (previousHashes?.GetValueOrDefault(files[item].Path) is { } previous && previous != new string('0', 64) && !previous.Equals(hashed[item].Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("O conteúdo da origem mudou desde o plano salvo: " + files[item].Path + ". Os hashes registrados foram preservados; use a origem original ou escolha novo destino.");
             foreach (var item in missing) plan.Files[item] = hashed[item];
             sourceSetupTrace?.Complete();
         }
@@ -249,7 +249,7 @@ public static partial class Installation
             // target path never holds unverified content.
             string temp = target + ".partial"; NoLinks(temp);
             string actual;
-            using (var input = new FileStream(sourceFile.Item2, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true))
+            using (var input = new FileStream(sourceFile.AbsolutePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true))
             using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
@@ -288,7 +288,7 @@ public static partial class Installation
         {
             // The source is listed again to detect files added, removed or resized while copying.
             // Only path and length are compared.
-            if (!Inventory(source, null).Select(e => ("vfs/PS3_GAME/" + e.Item1.Replace('\\', '/'), e.Item3)).SequenceEqual(files.Take(files.Count - 2).Select(e => (e.Item1, e.Item3)))) throw new IOException("Árvore de origem mudou durante a cópia.");
+            if (!Inventory(source, null).Select(e => ("vfs/PS3_GAME/" + e.Relative.Replace('\\', '/'), e.Length)).SequenceEqual(files.Take(files.Count - 2).Select(e => (e.Path, e.Length)))) throw new IOException("Árvore de origem mudou durante a cópia.");
             ct.ThrowIfCancellationRequested();
             ValidateInventory(dest, plan);
             foreach (var d in plan.Directories) if (!Directory.Exists(Child(dest, d))) throw new IOException("Pasta ausente após a cópia: " + d);

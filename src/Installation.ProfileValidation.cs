@@ -292,7 +292,7 @@ public static partial class Installation
         foreach (var file in Inventory(targetVfs, null))
         {
             var rel = "vfs/" + file.Relative.Replace('\\', '/');
-            var fullPath = file.Item2;
+            var fullPath = file.AbsolutePath;
             var kind = VfsPolicy.Classify(rel, expected);
             if (kind is not VfsFileKind.EncryptedCache and not VfsFileKind.SdatPlaintext)
                 continue;

@@ -127,7 +127,7 @@ public static class IsoFlow
     }
 
     /// <summary>Starts the tool without arguments and reports whether it answered, with what it printed.</summary>
-    public static async Task<(bool, string)> ProbeToolRespondsAsync(string tool, CancellationToken ct)
+    public static async Task<(bool Responds, string Output)> ProbeToolRespondsAsync(string tool, CancellationToken ct)
     {
         if (!File.Exists(tool)) return (false, "Ferramenta ausente: " + tool);
         var info = new ProcessStartInfo(tool) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(tool))! };

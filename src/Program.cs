@@ -95,7 +95,7 @@ public static class Program
     var rememberedRuntime=args.Contains("--remembered-runtime")?A("--remembered-runtime"):"";
     var scetool=IsoFlow.FindScetool();
     // No game root is passed, so only the destination and remembered paths are searched.
-    Console.WriteLine(JsonSerializer.Serialize(new{root=scetool.Path,detail=scetool.Detail,elfCandidates=IsoFlow.EbootElfCandidates(null,destination,rememberedElf),runtimeCandidates=IsoFlow.RuntimeCandidates(destination,rememberedRuntime),results=IsoFlow.NativeBuildEnvironment().Select(r=>new{name=r.Item1,found=r.Item2,detail=r.Item3})}));
+    Console.WriteLine(JsonSerializer.Serialize(new{root=scetool.Path,detail=scetool.Detail,elfCandidates=IsoFlow.EbootElfCandidates(null,destination,rememberedElf),runtimeCandidates=IsoFlow.RuntimeCandidates(destination,rememberedRuntime),results=IsoFlow.NativeBuildEnvironment().Select(r=>new{name=r.Requirement,found=r.Found,detail=r.Hint})}));
     break;}
    default:throw new ArgumentException("Comando desconhecido.");}
   return 0;

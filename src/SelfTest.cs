@@ -349,14 +349,14 @@ public static class SelfTest
         foreach (var logicalWidth in new[] { 320d, 360d, 400d, 480d, 600d, 768d, 879d })
         {
             launcherWindow.ArrangeLayoutForTest(logicalWidth);
-            Assert(launcherWindow.CompactLayoutForTest.Item2 && launcherWindow.SettingsWidthFitsForTest(logicalWidth),
+            Assert(launcherWindow.CompactLayoutForTest.Compact && launcherWindow.SettingsWidthFitsForTest(logicalWidth),
                 "compact settings fit narrow and high-DPI logical widths without horizontal overflow");
         }
 
         foreach (var logicalWidth in new[] { 880d, 900d, 1080d, 1600d })
         {
             launcherWindow.ArrangeLayoutForTest(logicalWidth);
-            Assert(!launcherWindow.CompactLayoutForTest.Item2 && launcherWindow.SettingsWidthFitsForTest(logicalWidth),
+            Assert(!launcherWindow.CompactLayoutForTest.Compact && launcherWindow.SettingsWidthFitsForTest(logicalWidth),
                 "wide settings fit normal and high-DPI logical widths without horizontal overflow");
         }
         Console.WriteLine("PASS: settings layout at compact, normal, and high-DPI logical widths");
@@ -592,9 +592,9 @@ public static class SelfTest
                 var labels = launcherWindow.ComboBoxLabelsForTest();
                 var modeLabel = mode == "windowed" ? "Janela" : mode == "borderless" ? "Janela sem bordas" : "Tela cheia sem bordas";
                 Assert(
-                    labels[0].Item1 == resolutionLabel && labels[0].Item2 == "Label" &&
-                    labels[1].Item1 == modeLabel && labels[1].Item2 == "Label" &&
-                    labels[2].Item2 == "Label" && labels[2].Item1.Contains(" × ", StringComparison.Ordinal),
+                    labels[0].Label == resolutionLabel && labels[0].DisplayMemberPath == "Label" &&
+                    labels[1].Label == modeLabel && labels[1].DisplayMemberPath == "Label" &&
+                    labels[2].DisplayMemberPath == "Label" && labels[2].Label.Contains(" × ", StringComparison.Ordinal),
                     "selected ComboBoxes render friendly resolution, mode, and monitor labels");
                 var videoSettings = RuntimeService.VideoSettings(video);
                 Assert(
@@ -614,7 +614,7 @@ public static class SelfTest
             optionLabels[3].SequenceEqual(new[] { "60 FPS" }),
             "all open ComboBox options use friendly labels while retaining typed values");
         var frameRateLabel = launcherWindow.ComboBoxLabelsForTest()[3];
-        Assert(frameRateLabel.Item1 == "60 FPS" && frameRateLabel.Item2 == "Label",
+        Assert(frameRateLabel.Label == "60 FPS" && frameRateLabel.DisplayMemberPath == "Label",
             "selected frame-rate ComboBox renders the unique 60 FPS profile");
         var compatibilityBlocker = await RuntimeService.Get60FpsCompatibilityBlockerAsync(
             Path.Combine(tempRoot, "missing-installation"),
@@ -890,7 +890,7 @@ public static class SelfTest
         // Records each inventoried file together with its write time. This is compared after each
         // preparation to show the source tree stays unchanged.
         var sourceSnapshot = Installation.Inventory(existingRoot)
-            .Select(file => (file.Item1, file.Item3, File.GetLastWriteTimeUtc(file.Item2).Ticks))
+            .Select(file => (file.Relative, file.Length, File.GetLastWriteTimeUtc(file.AbsolutePath).Ticks))
             .ToArray();
         var existingProfile = Path.Combine(test, "existing-runtime-profile");
         using (var cancelledMirror = new CancellationTokenSource())
@@ -916,7 +916,7 @@ public static class SelfTest
             Assert(
                 File.ReadAllBytes(Path.Combine(existingRoot, "installation.json")).SequenceEqual(manifestBefore) &&
                 Installation.Inventory(existingRoot)
-                    .Select(file => (file.Item1, file.Item3, File.GetLastWriteTimeUtc(file.Item2).Ticks))
+                    .Select(file => (file.Relative, file.Length, File.GetLastWriteTimeUtc(file.AbsolutePath).Ticks))
                     .SequenceEqual(sourceSnapshot),
                 "cancelled mirror preparation leaves the read-only source manifest and data unchanged");
         }
@@ -930,7 +930,7 @@ public static class SelfTest
             initialExistingVerification.ReadOnlyExisting &&
             File.ReadAllBytes(Path.Combine(existingRoot, "installation.json")).SequenceEqual(manifestBefore) &&
             Installation.Inventory(existingRoot)
-                .Select(file => (file.Item1, file.Item3, File.GetLastWriteTimeUtc(file.Item2).Ticks))
+                .Select(file => (file.Relative, file.Length, File.GetLastWriteTimeUtc(file.AbsolutePath).Ticks))
                 .SequenceEqual(sourceSnapshot),
             "existing installation verification and profile preparation do not modify its manifest or source files");
         // The second verification must still pass after a decrypted companion of the encrypted
@@ -1695,7 +1695,7 @@ public static class SelfTest
         var (responds, toolOutput) = await IsoFlow.ProbeToolRespondsAsync(whoami, CancellationToken.None);
         Assert(responds && toolOutput.Length > 0, "tool probe reports a living executable with its own output");
         Assert(
-            !(await IsoFlow.ProbeToolRespondsAsync(Path.Combine(test, "missing-tool.exe"), CancellationToken.None)).Item1,
+            !(await IsoFlow.ProbeToolRespondsAsync(Path.Combine(test, "missing-tool.exe"), CancellationToken.None)).Responds,
             "tool probe refuses an absent executable before any decrypt work");
         // The run must fail with IOException and leave the 512-byte source unchanged.
         await Reject(

@@ -56,7 +56,7 @@ public class IsoFlowTests
 
         var (responds, output) = await IsoFlow.ProbeToolRespondsAsync(whoami, CancellationToken.None);
         Assert.True(responds && output.Length > 0);
-        Assert.False((await IsoFlow.ProbeToolRespondsAsync(Path.Combine(tree.Root, "missing-tool.exe"), CancellationToken.None)).Item1);
+        Assert.False((await IsoFlow.ProbeToolRespondsAsync(Path.Combine(tree.Root, "missing-tool.exe"), CancellationToken.None)).Responds);
 
         var bin = Path.Combine(tree.Source, "USRDIR", "EBOOT.BIN");
         var before = File.ReadAllBytes(bin);
