@@ -28,7 +28,7 @@ public static partial class Installation
 
         var sourceManifestSha256 = await Hash(Child(root, "installation.json"), ct);
         var profileVfs = Child(profileRoot, "vfs");
-        var profileState = Child(profileRoot, "existing-vfs-profile.json");
+        var profileStatePath = Child(profileRoot, "existing-vfs-profile.json");
         var sourceIdentity = ReadDirectoryIdentity(root);
         var profileIdentity = ReadDirectoryIdentity(profileRoot);
         var usnJournalId = ReadUsnJournalId(root, out var usnRejection);
@@ -42,9 +42,9 @@ public static partial class Installation
             .ToList();
         ExistingVfsProfileManifest? priorProfileState = null;
         var canReusePreviousVerification = false;
-        if (File.Exists(profileState))
+        if (File.Exists(profileStatePath))
         {
-            priorProfileState = LoadProfileState(profileState, "O manifesto do perfil VFS está inválido; selecione uma nova pasta de perfil para preservar os dados existentes.");
+            priorProfileState = LoadProfileState(profileStatePath, "O manifesto do perfil VFS está inválido; selecione uma nova pasta de perfil para preservar os dados existentes.");
             // Any other schema, a different installation.json hash, or a different file list means
             // the profile was made from another source. The method stops rather than touching
             // existing saves.
@@ -95,7 +95,7 @@ public static partial class Installation
         {
             throw new IOException("A pasta vfs do perfil já contém dados sem manifesto de origem. Selecione uma pasta de perfil nova para evitar sobrescrita.");
         }
-        if (!File.Exists(profileState)) OperationTrace.RecordDecision("existing_profile_state", "nenhum estado anterior; primeira verificação integral");
+        if (!File.Exists(profileStatePath)) OperationTrace.RecordDecision("existing_profile_state", "nenhum estado anterior; primeira verificação integral");
         // Source snapshots are passed only when reuse is allowed; null forces a full SHA-256 of
         // the source.
         var sourceVerification = await VerifyExistingReadOnlyCore(root, progress, ct, canReusePreviousVerification ? priorProfileState?.SourceSnapshots : null);
@@ -108,7 +108,7 @@ public static partial class Installation
                 // A full source hash produced new snapshots. They are stored so the next run can
                 // take the metadata fast path.
                 priorProfileState.SourceSnapshots = sourceVerification.SourceSnapshots;
-                SaveProfileState(profileState, priorProfileState);
+                SaveProfileState(profileStatePath, priorProfileState);
             }
             var profileValidationPhase = OperationTrace.Measure(
                 "Validação incremental do perfil completo",
@@ -123,7 +123,7 @@ public static partial class Installation
                 catch
                 {
                     priorProfileState.Complete = false;
-                    SaveProfileState(profileState, priorProfileState);
+                    SaveProfileState(profileStatePath, priorProfileState);
                     throw;
                 }
                 profileValidationPhase?.Complete();
@@ -134,7 +134,7 @@ public static partial class Installation
 
         // The new state starts incomplete and is saved before any copy. An interrupted run
         // therefore leaves a resumable checkpoint that cannot be mistaken for a finished profile.
-        var profileState2 = new ExistingVfsProfileManifest
+        var profileState = new ExistingVfsProfileManifest
         {
             SourceManifestSha256 = sourceManifestSha256,
             Files = orderedFiles,
@@ -155,7 +155,7 @@ public static partial class Installation
             orderedFiles.Count,
             orderedFiles.Sum(entry => entry.Length)))
         {
-            SaveProfileState(profileState, profileState2);
+            SaveProfileState(profileStatePath, profileState);
             checkpointPhase?.Complete();
         }
         var attemptedBytes = 0L;
@@ -163,9 +163,9 @@ public static partial class Installation
         var copiedBytes = 0L;
         var bytesRead = 0L;
         var completedFiles = 0;
-        var previousSnapshots = profileState2.ProfileSnapshots.ToDictionary(snapshot => snapshot.Path, snapshot => snapshot, StringComparer.OrdinalIgnoreCase);
+        var previousSnapshots = profileState.ProfileSnapshots.ToDictionary(snapshot => snapshot.Path, snapshot => snapshot, StringComparer.OrdinalIgnoreCase);
         var snapshots = new List<IntegritySnapshot>(orderedFiles.Count);
-        using (var _profilePhase = OperationTrace.Measure(
+        using (var profilePhase = OperationTrace.Measure(
             "Cópia VFS com flush, fechamento e SHA-256 temporário",
             orderedFiles.Count,
             totalBytes))
@@ -291,34 +291,34 @@ public static partial class Installation
                 completedFiles++;
                 progress?.Report(new("Arquivo copiado e verificado no perfil isolado", entry.Path, copiedBytes, totalBytes, attemptedBytes, completedFiles, orderedFiles.Count, bytesRead));
             }
-            _profilePhase?.Complete();
+            profilePhase?.Complete();
         }
         // Snapshots are persisted while Complete is still false, so they survive if the final
         // validation fails.
-        profileState2.ProfileSnapshots = snapshots;
-        SaveProfileState(profileState, profileState2);
+        profileState.ProfileSnapshots = snapshots;
+        SaveProfileState(profileStatePath, profileState);
 
-        using (var _validationPhase = OperationTrace.Measure(
+        using (var validationPhase = OperationTrace.Measure(
             "Validação final da VFS isolada",
             orderedFiles.Count,
             totalBytes))
         {
             // Manifest directories are created first so that empty ones pass the inventory check.
             foreach (var directory in manifest.Directories) Directory.CreateDirectory(Child(profileRoot, directory));
-            ValidateProfileInventory(profileVfs, profileState2.Files, manifest.Directories);
-            profileState2.ProfileSnapshots = snapshots;
-            profileState2.RuntimeCacheFiles = await RefreshRuntimeCacheSnapshots(profileVfs, profileState2.RuntimeCacheFiles, ct, profileState2.Files);
-            _validationPhase?.Complete();
+            ValidateProfileInventory(profileVfs, profileState.Files, manifest.Directories);
+            profileState.ProfileSnapshots = snapshots;
+            profileState.RuntimeCacheFiles = await RefreshRuntimeCacheSnapshots(profileVfs, profileState.RuntimeCacheFiles, ct, profileState.Files);
+            validationPhase?.Complete();
         }
         // Complete is set only after inventory validation and the cache refresh have succeeded,
         // and it is written last.
-        profileState2.Complete = true;
+        profileState.Complete = true;
         using (var finalPhase = OperationTrace.Measure(
             "Gravação do manifesto de conclusão da VFS",
             orderedFiles.Count,
             totalBytes))
         {
-            SaveProfileState(profileState, profileState2);
+            SaveProfileState(profileStatePath, profileState);
             finalPhase?.Complete();
         }
         return verification;

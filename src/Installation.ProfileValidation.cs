@@ -48,11 +48,11 @@ public static partial class Installation
         // bytes. It must also list exactly the expected files, in the same case-insensitive path
         // order, with matching lengths and hashes. Otherwise validation fails outright and does
         // not fall back to rehashing.
-        var hadValidProfileMac = profile.Schema is >= 1 and <= 3 && profile.Complete &&
+        var matchesCompletePreparation = profile.Schema is >= 1 and <= 3 && profile.Complete &&
                                  string.Equals(profile.SourceManifestSha256, sourceManifestHashBefore, StringComparison.OrdinalIgnoreCase) &&
                                  profile.Files.Select(entry => (entry.Path, entry.Length, entry.Sha256))
                                      .SequenceEqual(expectedFiles.Select(entry => (entry.Path, entry.Length, entry.Sha256)));
-        if (!hadValidProfileMac)
+        if (!matchesCompletePreparation)
             throw new IOException("O perfil VFS não corresponde a uma preparação completa da instalação existente.");
         var hasValidProfileMac = HasValidProfileStateMac(profile);
         // Trust needs all of these: a valid MAC, source and profile on one volume, recorded root

@@ -247,7 +247,7 @@ public static class RuntimeService
         root = Installation.Full(root);
         var manifest = Installation.Load(root);
         // Lease on the installation, held until Start returns.
-        using var _ = Installation.TakeLease(root);
+        using var installationLease = Installation.TakeLease(root);
         if (!manifest.Complete || manifest.Synthetic) throw new IOException("Instalação incompleta ou sintética; inicialização bloqueada.");
         // The earlier verification must have used the same mode (read-only existing or managed) as
         // this launch.
@@ -256,12 +256,12 @@ public static class RuntimeService
         else Installation.GameRoot(Installation.Child(root, "vfs/PS3_GAME"));
         // A machine-wide lease, held until Start returns, covers the running-process check and the
         // process creation for every installation and profile.
-        using var __ = Installation.TakeLease(Path.Combine(Path.GetTempPath(), "DemonsSoulsLauncher-global-runtime"));
+        using var globalLease = Installation.TakeLease(Path.Combine(Path.GetTempPath(), "DemonsSoulsLauncher-global-runtime"));
         EnsureNoRuntimeAlreadyRunning();
         var profile = Installation.Full(string.IsNullOrWhiteSpace(runtimeProfile) ? preferences.RuntimeProfile : runtimeProfile);
         ValidateProfileRoot(root, profile);
         Installation.NoLinks(profile);
-        using var ___ = Installation.TakeLease(profile);
+        using var profileLease = Installation.TakeLease(profile);
         if (useExistingInstallation)
         {
             using var preparationPhase = OperationTrace.Measure("Revalidação VFS imediatamente antes do processo", 0);
