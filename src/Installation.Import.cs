@@ -53,8 +53,8 @@ public static partial class Installation
    if(VfsPolicy.Classify(path,expected)!=VfsFileKind.SdatPlaintext)continue;
    // Drops the last four characters of the plaintext path to name its SDAT source, so every file
    // classified as SdatPlaintext must carry a four-character suffix.
-   var source=full;var sdatPath=source[..^4];
-   VfsPolicy.VerifySdat(sdatPath,source,ct);
+   var sdatPath=full[..^4];
+   VfsPolicy.VerifySdat(sdatPath,full,ct);
   }
  }
  /// <summary>Host-level exclusion, including during Repair.</summary>

@@ -43,8 +43,7 @@ public static partial class Installation
             // drops exactly these two with Take(files.Count - 2).
             files.Add(("runtime/EBOOT.ELF", Full(elf), new FileInfo(elf).Length));
             files.Add(("runtime/des_boot.exe", Full(runtime), new FileInfo(runtime).Length));
-            var newSnapshotFiles = files.Sum(entry => entry.Length);
-            trace?.SetCounts(files.Count, newSnapshotFiles);
+            trace?.SetCounts(files.Count, files.Sum(entry => entry.Length));
             trace?.Complete();
         }
         string manifestPath = Path.Combine(dest, "installation.json");

@@ -59,7 +59,7 @@ public static partial class Installation
         // paths, volume serials and file IDs matching the live roots, and a recorded USN journal
         // ID equal to the current one. A null current journal ID never matches, so every file is
         // rehashed.
-        var sourceIdentityUnchanged = hasValidProfileMac && sourceFingerprintBefore is { } sourceBefore &&
+        var hadTrustedProfileState = hasValidProfileMac && sourceFingerprintBefore is { } sourceBefore &&
                                       profileFingerprintBefore is { } profileBefore &&
                                       sourceBefore.VolumeSerialNumber == profileBefore.VolumeSerialNumber &&
                                       profile.SourceVolumeSerialNumber == sourceBefore.VolumeSerialNumber &&
@@ -69,12 +69,11 @@ public static partial class Installation
                                       profile.ProfileVolumeSerialNumber == profileBefore.VolumeSerialNumber &&
                                       profile.ProfileRootFileId == profileBefore.FileId &&
                                       profile.SourceUsnJournalId.HasValue && profile.SourceUsnJournalId == usnJournalBefore;
-        var hadTrustedProfileState = sourceIdentityUnchanged;
         OperationTrace.RecordDecision("prepared_profile_evidence",
             JsonSerializer.Serialize(new
             {
                 ValidMac = hasValidProfileMac,
-                IdentityUnchanged = sourceIdentityUnchanged,
+                IdentityUnchanged = hadTrustedProfileState,
                 VolumeUnchanged = sourceFingerprintBefore?.VolumeSerialNumber == profileFingerprintBefore?.VolumeSerialNumber,
                 ProfileUsn = profile.SourceUsnJournalId,
                 CurrentUsn = usnJournalBefore,

@@ -58,7 +58,6 @@ public static partial class Installation
         // The fast path needs both a trusted manifest identity and every file's stored snapshot
         // matching the disk. fallbackReason keeps the first cause that failed.
         var fallbackReason = identityTrusted ? "" : usnReason; var fileMismatch = ""; var fastPathVerified = identityTrusted && MatchesUsnSnapshot(root, manifest, out fileMismatch);
-        var legacyTrustedByResignation = false;
         if (!fastPathVerified && identityTrusted) fallbackReason = fileMismatch;
         if (!identityTrusted) OperationTrace.RecordDecision("managed_fast_path_fallback", usnReason); else if (!fastPathVerified) OperationTrace.RecordDecision("managed_fast_path_fallback", fileMismatch); else OperationTrace.RecordDecision("managed_fast_path", "MAC DPAPI e identidades NTFS/USN correspondem; SHA-256 reutilizado");
         // The fast path reuses stored hashes, reports all bytes as done with zero bytes read, and
@@ -95,6 +94,6 @@ public static partial class Installation
         substantiveVerification?.Complete();
         using (OperationTrace.Measure("Gravação do snapshot de integridade", manifest.Files.Count, manifest.Files.Sum(entry => entry.Length)))
         { SignManifestSnapshot(root, manifest); Save(Child(root, "installation.json"), manifest); }
-        validation?.Complete(); timer.Stop(); return new LaunchVerification(false, timer.ElapsedMilliseconds, manifest.Files.Count, legacyTrustedByResignation, bytesRead, $"{manifest.Files.Count} arquivos revalidados; {bytesRead:N0} bytes submetidos a SHA-256; fallback: {fallbackReason}");
+        validation?.Complete(); timer.Stop(); return new LaunchVerification(false, timer.ElapsedMilliseconds, manifest.Files.Count, false, bytesRead, $"{manifest.Files.Count} arquivos revalidados; {bytesRead:N0} bytes submetidos a SHA-256; fallback: {fallbackReason}");
     }
 }

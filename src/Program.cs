@@ -62,12 +62,12 @@ public static class Program
  var profile=args.Contains("--profile")?Argument("--profile"):preferences.RuntimeProfile;
  // A blank or absent --elf triggers the search for an already decrypted ELF.
  if(string.IsNullOrWhiteSpace(elf)){
-  var source=preferences.EbootPath;
-  var decrypted=IsoFlow.FindEbootElf(prepared.GameRoot,destination,source);
+  var rememberedElf=preferences.EbootPath;
+  var decrypted=IsoFlow.FindEbootElf(prepared.GameRoot,destination,rememberedElf);
   if(decrypted is null){
    var tool=IsoFlow.FindScetool();
    var blocked=tool.Path is null?tool.Detail:"Ferramenta local detectada; gere o ELF pelo launcher (botão DESCRIPTOGRAFAR EBOOT.BIN) ou pelo RPCS3 e repita --prepare-iso.";
-   Console.WriteLine(JsonSerializer.Serialize(new{kind="elf-missing",candidates=IsoFlow.EbootElfCandidates(prepared.GameRoot,destination,source),root=tool.Path,detail=blocked}));
+   Console.WriteLine(JsonSerializer.Serialize(new{kind="elf-missing",candidates=IsoFlow.EbootElfCandidates(prepared.GameRoot,destination,rememberedElf),root=tool.Path,detail=blocked}));
    return 3;
   }
   elf=decrypted;

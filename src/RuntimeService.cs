@@ -320,9 +320,6 @@ public static class RuntimeService
         // The 8 hex characters from a GUID keep two sessions started in the same millisecond
         // apart.
         var sessionId = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "-" + Guid.NewGuid().ToString("N")[..8];
-        // Always equals runtimeConfigDirectory, because both take the same condition. It is passed
-        // to LaunchSettings as the profile root.
-        var vfsRoot = diagnostic || isolated ? runtimeConfigDirectory : profile;
         var logs = Installation.Child(runtimeConfigDirectory, "logs"); Directory.CreateDirectory(logs);
         var sessionRoot = Installation.Child(logs, sessionId);
         // The session and data directories must exist before LaunchSettings and the runtime point
@@ -333,10 +330,10 @@ public static class RuntimeService
         // PAD_FILE points at this file in diagnostic runs, so it is created empty up front.
         if (diagnostic) File.WriteAllText(Installation.Child(sessionRoot, "pad.txt"), "");
         PrepareRuntimeSettings(Installation.Child(runtimeConfigDirectory, "config/settings.ini"), preferences);
-        var settings = LaunchSettings(root, vfsRoot, sessionRoot, preferences, diagnostic, useExistingInstallation ? Installation.Child(profile, "vfs") : null, profile);
+        var settings = LaunchSettings(root, runtimeConfigDirectory, sessionRoot, preferences, diagnostic, useExistingInstallation ? Installation.Child(profile, "vfs") : null, profile);
         // A first launch.json is written before the process exists, so a failed start still leaves
         // a record. It is overwritten below with the process id.
-        Installation.Save(Path.Combine(sessionRoot, "launch.json"), new { Executable = executable, Eboot = eboot, VfsRoot = runtimeConfigDirectory, RuntimeProfile = vfsRoot, SessionRoot = sessionRoot, Settings = settings, Verification = verification, Sha256 = hash, ElfSha256 = elfHash, Phase = "0.2.0-alpha.2", Started = DateTimeOffset.Now });
+        Installation.Save(Path.Combine(sessionRoot, "launch.json"), new { Executable = executable, Eboot = eboot, VfsRoot = runtimeConfigDirectory, RuntimeProfile = runtimeConfigDirectory, SessionRoot = sessionRoot, Settings = settings, Verification = verification, Sha256 = hash, ElfSha256 = elfHash, Phase = "0.2.0-alpha.2", Started = DateTimeOffset.Now });
         var info = CreateProcessStartInfo(executable, runtimeConfigDirectory, new[] { eboot }, settings, diagnostic);
         cancellationToken.ThrowIfCancellationRequested();
         Process process;
@@ -356,7 +353,7 @@ public static class RuntimeService
             }
             processPhase?.Complete();
         }
-        Installation.Save(Path.Combine(sessionRoot, "launch.json"), new { ProcessId = process.Id, Executable = executable, Eboot = eboot, VfsRoot = runtimeConfigDirectory, RuntimeProfile = vfsRoot, SessionRoot = sessionRoot, Settings = settings, Verification = verification, Sha256 = hash, ElfSha256 = elfHash, Phase = "0.2.0-alpha.2", Started = DateTimeOffset.Now });
+        Installation.Save(Path.Combine(sessionRoot, "launch.json"), new { ProcessId = process.Id, Executable = executable, Eboot = eboot, VfsRoot = runtimeConfigDirectory, RuntimeProfile = runtimeConfigDirectory, SessionRoot = sessionRoot, Settings = settings, Verification = verification, Sha256 = hash, ElfSha256 = elfHash, Phase = "0.2.0-alpha.2", Started = DateTimeOffset.Now });
         if (diagnostic)
         {
             // AutoFlush writes each line to disk as it arrives.

@@ -1180,11 +1180,10 @@ public static class SelfTest
             "existing-install launch redirects VFS, HDD/saves, cache and DES_FPS to the isolated profile");
         Console.WriteLine("PASS: read-only existing-install validation, profile VFS isolation, and source immutability");
 
-        var mirroredAssetPath = profileAsset;
-        var originalMirroredAsset = File.ReadAllBytes(mirroredAssetPath);
+        var originalMirroredAsset = File.ReadAllBytes(profileAsset);
         // Truncating by one byte, from 3,145,728 to 3,145,727, causes a size mismatch. The
         // divergent file must be reported, not overwritten.
-        File.WriteAllBytes(mirroredAssetPath, originalMirroredAsset[..^1]);
+        File.WriteAllBytes(profileAsset, originalMirroredAsset[..^1]);
         var mismatchMessage = "";
         try
         {
@@ -1198,15 +1197,15 @@ public static class SelfTest
             mismatchMessage.Contains("Tamanho esperado:", StringComparison.Ordinal) &&
             mismatchMessage.Contains("encontrado:", StringComparison.Ordinal) &&
             mismatchMessage.Contains("SHA-256 encontrado:", StringComparison.Ordinal) &&
-            File.ReadAllBytes(mirroredAssetPath).Length == originalMirroredAsset.Length - 1,
+            File.ReadAllBytes(profileAsset).Length == originalMirroredAsset.Length - 1,
             "a profile size mismatch reports expected/found sizes and hashes and never overwrites the divergent file");
-        File.WriteAllBytes(mirroredAssetPath, originalMirroredAsset);
+        File.WriteAllBytes(profileAsset, originalMirroredAsset);
         await Installation.PrepareExistingRuntimeProfile(existingRoot, existingProfile);
 
         // Mutates the buffer in place. From here on it no longer holds the original mirrored
         // content.
         originalMirroredAsset[0] ^= 0x01;
-        File.WriteAllBytes(mirroredAssetPath, originalMirroredAsset);
+        File.WriteAllBytes(profileAsset, originalMirroredAsset);
         var changedRuntimeVfsRejected = false;
         try
         {
