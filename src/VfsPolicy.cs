@@ -21,7 +21,7 @@ public static class VfsPolicy
             : VfsFileKind.Unknown;
     }
 
-    // SDAT key material from the NPD/EDAT format description (shared/gaps/SDAT.md, sections 2 and 4).
+    // SDAT key material of the NPD/EDAT format.
     private static readonly byte[] SdatKey = Convert.FromHexString("0D655EF8E674A98AB8505CFA7D012933");
     private static readonly byte[] EdatKey0 = Convert.FromHexString("BE959CA8308DEFA2E5E180C63712A9AE");
     private static readonly byte[] EdatKey1 = Convert.FromHexString("4CA9C14B01C95309969BEC68AA0BC081");
